@@ -78,6 +78,7 @@ namespace Uninstaller
             _foldersDeleted = 0;
             _filesDeleted = 0;
             _bytesDeleted = 0;
+            _error = false;
             _log.Clear();
         }
 
@@ -519,12 +520,13 @@ namespace Uninstaller
                     return;
                 }
                 // The size is read before deleting, because it cannot be read afterwards. It is
-                // added before the delete is attempted.
-                _bytesDeleted += (ulong)new FileInfo(f).Length;
+                // added only once the delete has succeeded.
+                var size = (ulong)new FileInfo(f).Length;
                 try {
                     AddToLog("Deleting file " + f, true);
                     File.Delete(f);
                     ++_filesDeleted;
+                    _bytesDeleted += size;
                 } catch
                 {
                     AddToLog("Could not delete " + f);
