@@ -79,6 +79,7 @@ namespace Uninstaller
             _filesDeleted = 0;
             _bytesDeleted = 0;
             _error = false;
+            _abort = false;
             _log.Clear();
         }
 
@@ -250,10 +251,12 @@ namespace Uninstaller
             AddToLog("Searching for installations");
             int count = 0;
             ManagementObjectSearcher searcher = null;
+            ManagementObjectCollection products = null;
             try
             {
                 searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Product");
-                foreach (ManagementObject queryObj in searcher.Get())
+                products = searcher.Get();
+                foreach (ManagementObject queryObj in products)
                 {
                     if (_abort)
                     {
@@ -277,6 +280,10 @@ namespace Uninstaller
                 _error = true;
             } finally
             {
+                if (products != null)
+                {
+                    products.Dispose();
+                }
                 searcher.Dispose();
             }
             _lastCount = count;
@@ -295,10 +302,12 @@ namespace Uninstaller
             }
             AddToLog("Attempting to uninstall from Control Panel");
             ManagementObjectSearcher searcher = null;
+            ManagementObjectCollection products = null;
             try
             {
                 searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Product");
-                foreach (ManagementObject queryObj in searcher.Get())
+                products = searcher.Get();
+                foreach (ManagementObject queryObj in products)
                 {
                     if (_abort)
                     {
@@ -336,6 +345,10 @@ namespace Uninstaller
             }
             finally
             {
+                if (products != null)
+                {
+                    products.Dispose();
+                }
                 if (searcher != null)
                 {
                     searcher.Dispose();
@@ -375,6 +388,7 @@ namespace Uninstaller
                                 AddToLog("Successfully uninstalled from disk, " + Path.GetFileName(f));
                                 ++_installationsCleaned;
                             }
+                            p.Dispose();
                         }
                         // After a match, the remaining files and subfolders of this folder are not
                         // searched.
@@ -512,7 +526,19 @@ namespace Uninstaller
             {
                 return;
             }
-            var fileList = Directory.GetFiles(folder);
+            string[] fileList;
+            string[] dirList;
+            try
+            {
+                fileList = Directory.GetFiles(folder);
+                dirList = Directory.GetDirectories(folder);
+            }
+            catch
+            {
+                AddToLog("Could not read " + folder);
+                _error = true;
+                return;
+            }
             foreach(var f in fileList)
             {
                 if (_abort)
@@ -521,8 +547,8 @@ namespace Uninstaller
                 }
                 // The size is read before deleting, because it cannot be read afterwards. It is
                 // added only once the delete has succeeded.
-                var size = (ulong)new FileInfo(f).Length;
                 try {
+                    var size = (ulong)new FileInfo(f).Length;
                     AddToLog("Deleting file " + f, true);
                     File.Delete(f);
                     ++_filesDeleted;
@@ -533,7 +559,6 @@ namespace Uninstaller
                     _error = true;
                 }
             }
-            var dirList = Directory.GetDirectories(folder);
             foreach(var d in dirList)
             {
                 FindAndDelete(d);
