@@ -373,8 +373,8 @@ namespace Uninstaller
             }
             try
             {
-                var dirs = Directory.GetFiles(root);
-                foreach (var f in dirs)
+                var files = Directory.GetFiles(root);
+                foreach (var f in files)
                 {
                     if (f.Contains(contains) && f.EndsWith(".exe"))
                     {
@@ -406,13 +406,13 @@ namespace Uninstaller
                 if (depth > 0)
                 {
                     var dirs = Directory.GetDirectories(root);
-                    foreach (var f in dirs)
+                    foreach (var d in dirs)
                     {
                         if (_abort)
                         {
                             break;
                         }
-                        FindAndUninstall(f, contains, depth - 1);
+                        FindAndUninstall(d, contains, depth - 1);
                     }
                 }
             }
@@ -436,8 +436,8 @@ namespace Uninstaller
                 return;
             }
             try {
-                var dirs = Directory.GetFiles(root);
-                foreach (var f in dirs)
+                var files = Directory.GetFiles(root);
+                foreach (var f in files)
                 {
                     if (f.Contains(contains) && f.EndsWith(".exe"))
                     {
@@ -455,13 +455,13 @@ namespace Uninstaller
                 if (depth > 0)
                 {
                     var dirs = Directory.GetDirectories(root);
-                    foreach (var f in dirs)
+                    foreach (var d in dirs)
                     {
                         if (_abort)
                         {
                             break;
                         }
-                        FindAndDeleteMatching(f, contains, depth - 1);
+                        FindAndDeleteMatching(d, contains, depth - 1);
                     }
                 }
             }
